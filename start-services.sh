@@ -16,8 +16,8 @@ mariadb -e "CREATE DATABASE IF NOT EXISTS labmail;
 mariadb labmail < src/WebServiceSendEmail/ws_AutoMailService/schema.sql
 mkdir -p /tmp/ws_AutoMailService
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
-listening 2525 || setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox /tmp/ws_AutoMailService/mail \
-  </dev/null >/tmp/ws_AutoMailService/smtp.log 2>&1 &
-listening 8089 || setsid /usr/bin/python3 stubs/report_page.py </dev/null >/tmp/ws_AutoMailService/report_page.log 2>&1 &
+listening 2525 || { setsid /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox /tmp/ws_AutoMailService/mail \
+  </dev/null >/tmp/ws_AutoMailService/smtp.log 2>&1 & }
+listening 8089 || { setsid /usr/bin/python3 stubs/report_page.py </dev/null >/tmp/ws_AutoMailService/report_page.log 2>&1 & }
 for i in $(seq 50); do listening 2525 && listening 8089 && exit 0; sleep 0.2; done
 echo "SMTP server or report page did not start: see /tmp/ws_AutoMailService/*.log" >&2; exit 1

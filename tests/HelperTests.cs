@@ -44,19 +44,23 @@ public class HelperTests
     }
 
     [Fact]
-    public void Read_ResultLog_gives_back_the_rows_that_Write_ResultLog_wrote()
+    public void Read_ResultLog_gives_back_the_rows_that_Write_ResultLog_wrote_and_Sync_Log_adds_a_synced_row()
     {
         DataTable dt = new DataTable();
         dt.Columns.Add("Test_ID");
         dt.Columns.Add("Value");
         dt.Rows.Add("T1", "5.2");
         dt.Rows.Add("T2", "7");
-        DataLog dLog = new DataLog { strPrefix = "Analyzer1" };
+        DataLog dLog = new DataLog { strPrefix = "Analyzer" + DBmanager.getHash() };
 
         dLog.Write_ResultLog(dt);
         DataTable read = dLog.Read_ResultLog(dt.Clone());
 
         Assert.Equal(new[] { "T1=5.2", "T2=7" }, read.Rows.Cast<DataRow>().Select(dr => dr["Test_ID"] + "=" + dr["Value"]));
+
+        dLog.Sync_Log(dt.Rows[1]);
+        string syncedFile = AppDomain.CurrentDomain.BaseDirectory + "/Result/" + DateTime.Now.ToString("yyyyMMdd") + "_Synced" + dLog.strPrefix + ".txt";
+        Assert.Equal(new[] { "Test_ID:T2,Value:7" }, File.ReadAllLines(syncedFile));
     }
 
     [Fact]

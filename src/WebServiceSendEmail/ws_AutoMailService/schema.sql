@@ -1,6 +1,5 @@
 -- The tables that ws_AutoMailService reads and writes.
 CREATE TABLE IF NOT EXISTS email_record (
-  ID INT AUTO_INCREMENT PRIMARY KEY,
   LedgerTransactionNo VARCHAR(50) NOT NULL,
   EmailAddress VARCHAR(500) NOT NULL,
   Test_ID VARCHAR(50) NOT NULL,
@@ -15,13 +14,11 @@ CREATE TABLE IF NOT EXISTS email_record (
 );
 
 CREATE TABLE IF NOT EXISTS patient_labinvestigation_opd (
-  ID INT AUTO_INCREMENT PRIMARY KEY,
   LedgerTransactionNo VARCHAR(50) NOT NULL,
   BarcodeNo VARCHAR(50)
 );
 
 CREATE TABLE IF NOT EXISTS patient_labinvestigation_attachment (
-  ID INT AUTO_INCREMENT PRIMARY KEY,
   Test_ID VARCHAR(50) NOT NULL,
   FileUrl VARCHAR(500) NOT NULL,
   dtEntry DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP

@@ -63,6 +63,8 @@ public class EmailSenderTests
         Assert.StartsWith("%PDF", report);
         Assert.Contains("TestID=" + labNo + "-1," + labNo + "-2, Phead=1", report);
         Assert.Contains(TodaysLog("Success"), line => line.EndsWith(labNo));
+        // the mailed upload is let go: nothing holds it open any more
+        new FileStream(uploadDir + "/scan" + labNo + ".txt", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
         Thread.Sleep(1000);
         string laterLabNo = labNo + "L";

@@ -51,12 +51,13 @@ public class HelperTests
         dt.Columns.Add("Value");
         dt.Rows.Add("T1", "5.2");
         dt.Rows.Add("T2", "7");
+        dt.Rows.Add("T3", "10:30, repeated");
         DataLog dLog = new DataLog { strPrefix = "Analyzer" + DBmanager.getHash() };
 
         dLog.Write_ResultLog(dt);
         DataTable read = dLog.Read_ResultLog(dt.Clone());
 
-        Assert.Equal(new[] { "T1=5.2", "T2=7" }, read.Rows.Cast<DataRow>().Select(dr => dr["Test_ID"] + "=" + dr["Value"]));
+        Assert.Equal(new[] { "T1=5.2", "T2=7", "T3=10:30, repeated" }, read.Rows.Cast<DataRow>().Select(dr => dr["Test_ID"] + "=" + dr["Value"]));
 
         dLog.Sync_Log(dt.Rows[1]);
         string syncedFile = AppDomain.CurrentDomain.BaseDirectory + "/Result/" + DateTime.Now.ToString("yyyyMMdd") + "_Synced" + dLog.strPrefix + ".txt";
@@ -66,13 +67,13 @@ public class HelperTests
     [Fact]
     public void ReadParam_reads_the_MachineParam_file_into_the_callers_table()
     {
-        File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + Util.getApp("MachineParam"), "Param:Temperature,Value:37\n\nParam:Speed,Value:2\n");
+        File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + Util.getApp("MachineParam"), "Param:Temperature,Value:37\n\nParam:Speed,Value:2\nParam:Calibrated,Value:10:30, 11 Dec\n");
         DataTable dt = new DataTable();
         dt.Columns.Add("Param");
         dt.Columns.Add("Value");
 
         new DataLog().ReadParam(dt);
 
-        Assert.Equal(new[] { "Temperature=37", "Speed=2" }, dt.Rows.Cast<DataRow>().Select(dr => dr["Param"] + "=" + dr["Value"]));
+        Assert.Equal(new[] { "Temperature=37", "Speed=2", "Calibrated=10:30, 11 Dec" }, dt.Rows.Cast<DataRow>().Select(dr => dr["Param"] + "=" + dr["Value"]));
     }
 }

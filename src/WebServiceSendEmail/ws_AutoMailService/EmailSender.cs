@@ -200,7 +200,7 @@ public class EmailSender
 
                 String strFromUserName = Util.getApp("from_Username");
                 String strFrom = Util.getApp("strFrom");
-                MailMessage msg = new MailMessage(strFrom, EmailAddress, subject, body);
+                using MailMessage msg = new MailMessage(strFrom, EmailAddress, subject, body);
 
                 msg.IsBodyHtml = true;
                 if (Util.GetString(Util.getApp("AllowAttachments")) == "Y")
@@ -227,7 +227,7 @@ public class EmailSender
                 // Add the file attachment to this e-mail message.
                 msg.Attachments.Add(data);
          
-                SmtpClient smtp = new SmtpClient();
+                using SmtpClient smtp = new SmtpClient();
                 smtp.Host = Util.getApp("smtp_Host");
                 smtp.Port = Util.GetInt(Util.getApp("smtpPort"));
                 if (Util.getApp("sslEnable") == "1")

@@ -142,9 +142,18 @@ public class DataLog
                         string[] subCol = mainRows[i].Split(',');
 
                         DataRow drNew = dt.NewRow();
+                        string colName = "";
                         for (int j = 0; j < subCol.Length; j++)
                         {
-                            drNew[subCol[j].Split(':')[0]] = subCol[j].Split(':')[1];
+                            // Column:Value, where the value may hold colons; a part that names no column is the value's own comma
+                            string[] colValue = subCol[j].Split(new char[] { ':' }, 2);
+                            if (colValue.Length == 2 && dt.Columns.Contains(colValue[0]))
+                            {
+                                colName = colValue[0];
+                                drNew[colName] = colValue[1];
+                            }
+                            else
+                                drNew[colName] = drNew[colName] + "," + subCol[j];
                         }
                         dt.Rows.Add(drNew);
                         dt.AcceptChanges();
@@ -232,9 +241,18 @@ public class DataLog
                             string[] subCol = mainRows[i].Split(',');
 
                             DataRow drNew = dt.NewRow();
+                            string colName = "";
                             for (int j = 0; j < subCol.Length; j++)
                             {
-                                drNew[subCol[j].Split(':')[0]] = subCol[j].Split(':')[1];
+                                // Column:Value, where the value may hold colons; a part that names no column is the value's own comma
+                                string[] colValue = subCol[j].Split(new char[] { ':' }, 2);
+                                if (colValue.Length == 2 && dt.Columns.Contains(colValue[0]))
+                                {
+                                    colName = colValue[0];
+                                    drNew[colName] = colValue[1];
+                                }
+                                else
+                                    drNew[colName] = drNew[colName] + "," + subCol[j];
                             }
                             dt.Rows.Add(drNew);
                             dt.AcceptChanges();

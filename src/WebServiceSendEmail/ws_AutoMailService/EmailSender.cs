@@ -170,10 +170,10 @@ public class EmailSender
         string[] testIds = TestID.Split(',');
         MySqlParameter[] attachmentParams = new MySqlParameter[testIds.Length + 1];
         attachmentParams[0] = new MySqlParameter("@UploadDocPath", Util.GetString(Util.getApp("UploadDocPath")));
-        string Test_ID = "";
+        string testIdParams = "";
         for (int t = 0; t < testIds.Length; t++)
         {
-            Test_ID += (t > 0 ? "," : "") + "@TestID" + t;
+            testIdParams += (t > 0 ? "," : "") + "@TestID" + t;
             attachmentParams[t + 1] = new MySqlParameter("@TestID" + t, testIds[t]);
         }
 
@@ -194,9 +194,9 @@ public class EmailSender
             try
             {
                 if (Util.GetString(Util.getApp("AllowAttachments")) == "Y" && Util.GetString(Util.getApp("UploadDocPathWithDatePath")) == "Y")
-                    dt = GetDataTableParam(" SELECT CONCAT(@UploadDocPath,'/',DATE_FORMAT(dtentry,'%Y%m%d'),'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + Test_ID + ") ", attachmentParams);
+                    dt = GetDataTableParam(" SELECT CONCAT(@UploadDocPath,'/',DATE_FORMAT(dtentry,'%Y%m%d'),'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + testIdParams + ") ", attachmentParams);
                 else
-                    dt = GetDataTableParam(" SELECT CONCAT(@UploadDocPath,'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + Test_ID + ") ", attachmentParams);
+                    dt = GetDataTableParam(" SELECT CONCAT(@UploadDocPath,'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + testIdParams + ") ", attachmentParams);
 
                 String strFromUserName = Util.getApp("from_Username");
                 String strFrom = Util.getApp("strFrom");

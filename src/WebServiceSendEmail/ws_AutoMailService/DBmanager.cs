@@ -30,14 +30,12 @@ public class DBmanager
 
     public static string getHash()
     {
-        string strHash = Util.GetString(Guid.NewGuid()).Replace("-", "");
-        return strHash;
+        return Util.GetString(Guid.NewGuid()).Replace("-", "");
     }
 
     public static MySqlConnection GetMySqlCon()
     {
-        MySqlConnection conn = new MySqlConnection(getConString());
-        return conn;
+        return new MySqlConnection(getConString());
     }
 
     public static string exeScalar(string qstr)
@@ -72,9 +70,7 @@ public class DBmanager
         if (conn.State == ConnectionState.Closed)
             conn.Open();
 
-        DataTable dt = new DataTable();
-
-        dt = MySqlHelper.ExecuteDataset(conn, CommandType.Text, strQuery).Tables[0];
+        DataTable dt = MySqlHelper.ExecuteDataset(conn, CommandType.Text, strQuery).Tables[0];
         if (conn.State == ConnectionState.Open)
             conn.Close();
         if (conn != null)

@@ -118,10 +118,8 @@ public class EmailSender
         DataLog dLog = new DataLog();
         try
         {
-            DataTable dt = new DataTable();
-
             string strSQlemail = "SELECT er.LedgerTransactionNo,LOWER(er.EmailAddress) EmailAddress,GROUP_CONCAT(er.Test_ID) TestID, er.PName,GROUP_CONCAT(er.TestName) TestName , er.isHeader, er.isPanel,'' isDoctor,'1' sendnow ,(select BarcodeNo from patient_labinvestigation_opd where LedgerTransactionNo=er.LedgerTransactionNo and IFNULL(BarcodeNo,'')<>'' Group by BarcodeNo limit 1) BarcodeNo,er.Mailing_Type FROM email_record er WHERE er.isSent in (0, -1) and DATE(er.dtEntry)=CURRENT_DATE() AND er.EmailAddress LIKE '%@%.%' GROUP BY er.LedgerTransactionNo,er.Mailing_Type";
-            dt = db.GetDataTable(strSQlemail);
+            DataTable dt = db.GetDataTable(strSQlemail);
 
             foreach (DataRow dr in dt.Rows)
             {

@@ -10,18 +10,13 @@ using System.Text;
         {
             byte[] bytes = Encoding.UTF8.GetBytes(encryptText);
 
-            string encryptTextConverted = Convert.ToBase64String(bytes);
-
-            return encryptTextConverted;
+            return Convert.ToBase64String(bytes);
         }
 
         public static string Decrypt(string decryptText)
         {
             byte[] data = Convert.FromBase64String(decryptText);
 
-            string decryptTextConverted = Encoding.UTF8.GetString(data);
-
-
-            return decryptTextConverted;
+            return Encoding.UTF8.GetString(data);
         }
     }

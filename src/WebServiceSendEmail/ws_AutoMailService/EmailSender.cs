@@ -191,7 +191,7 @@ public class EmailSender
             }
             try
             {
-                if (Util.GetString(Util.getApp("AllowAttachments")) == "Y" && Util.GetString(Util.getApp("UploadDocPathWithDatePath")) == "Y")
+                if (Util.getApp("AllowAttachments") == "Y" && Util.getApp("UploadDocPathWithDatePath") == "Y")
                     dt = GetDataTableParam(" SELECT CONCAT(@UploadDocPath,'/',DATE_FORMAT(dtentry,'%Y%m%d'),'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + testIdParams + ") ", attachmentParams);
                 else
                     dt = GetDataTableParam(" SELECT CONCAT(@UploadDocPath,'/',FileUrl)FileUrl FROM `patient_labinvestigation_attachment` WHERE test_id in (" + testIdParams + ") ", attachmentParams);
@@ -201,7 +201,7 @@ public class EmailSender
                 using MailMessage msg = new MailMessage(strFrom, EmailAddress, subject, body);
 
                 msg.IsBodyHtml = true;
-                if (Util.GetString(Util.getApp("AllowAttachments")) == "Y")
+                if (Util.getApp("AllowAttachments") == "Y")
                 {
                     foreach (DataRow drAttachment in dt.Rows)
                     {
@@ -241,15 +241,15 @@ public class EmailSender
 
                 smtp.Send(msg);
                 ExecuteDMLParam("update email_record set isSent=1,dtSent=now() where LedgerTransactionNo=@LedgerTransactionNo and isSent IN (0,-1) and Mailing_Type=@Mailing_Type;",
-                    new MySqlParameter("@LedgerTransactionNo", Util.GetString(LedgerTransactionNo)),
+                    new MySqlParameter("@LedgerTransactionNo", LedgerTransactionNo),
                     new MySqlParameter("@Mailing_Type", Mailing_Type));
                 dLog.strPrefix = "Success";
-                dLog.GeneralLog(System.DateTime.Now.ToString() + " Email Sent for " + Util.GetString(EmailAddress) + "," + Util.GetString(TestID) + "," + Util.GetString(LedgerTransactionNo));
+                dLog.GeneralLog(System.DateTime.Now.ToString() + " Email Sent for " + EmailAddress + "," + TestID + "," + LedgerTransactionNo);
             }
             catch (Exception ex)
             {
                 dLog.strPrefix = "Error";
-                dLog.GeneralLog(DateTime.Now + "  " + ex.Message.ToString());
+                dLog.GeneralLog(DateTime.Now + "  " + ex.Message);
 
 
                 ExecuteDMLParam("update email_record set isSent=-1,dtSent=now() where LedgerTransactionNo=@LedgerTransactionNo and Mailing_Type=@Mailing_Type",
@@ -258,7 +258,7 @@ public class EmailSender
             }
         }
         else
-            dLog.GeneralLog(System.DateTime.Now.ToString() + " Email Not Created for: " + Util.GetString(EmailAddress));
+            dLog.GeneralLog(System.DateTime.Now.ToString() + " Email Not Created for: " + EmailAddress);
     }
     public MemoryStream ConvertToStream(string fileUrl)
     {
